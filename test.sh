@@ -23,4 +23,10 @@ for _ in $(seq 60); do
 done
 
 dotnet publish tests/Causeway.Tests.csproj -r win-x64 --self-contained -o out/tests || exit 1
-wine out/tests/Causeway.Tests.exe
+# Under Wine the test process hangs once a (non-Task) test has failed, after printing the failure:
+# the time limit turns that hang into a failed run instead of a stuck one.
+timeout -k 10 300 wine out/tests/Causeway.Tests.exe || {
+    rc=$?
+    [ "$rc" = 124 ] && echo "Tests timed out: the [FAIL] lines above say which failed." >&2
+    exit "$rc"
+}

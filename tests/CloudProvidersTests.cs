@@ -12,7 +12,7 @@ public class CloudProvidersTests
     [Fact]
     public async Task LoadManifest_FetchesFromServerAndCachesTheText()
     {
-        File.Delete(CacheFile);
+        if (File.Exists(CacheFile)) File.Delete(CacheFile);
         var manifest = await CloudProviders.LoadManifestAsync();
         Assert.Equal(["OneDrive", "Dropbox", "Box", "Google Drive", "Nextcloud"], manifest.Providers.Select(p => p.Name));
         // The stand-in serves the same file that ships beside the exe.
