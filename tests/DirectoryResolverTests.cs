@@ -21,7 +21,8 @@ public class DirectoryResolverTests
         var second = await DirectoryResolver.ResolveAsync("Projects/Alpha", bases);
         Assert.Equal((alpha, true), (second.FullPath, second.FromCache));
 
-        Assert.Equal((underWork, work), ((await DirectoryResolver.ResolveAsync(@"Work\Work\a", bases)).FullPath, (await DirectoryResolver.ResolveAsync(@"Work\Work\a", bases)).MatchedBase));
+        var anchored = await DirectoryResolver.ResolveAsync(@"Work\Work\a", bases);
+        Assert.Equal((underWork, work), (anchored.FullPath, anchored.MatchedBase));
         Assert.Equal(doubled, (await DirectoryResolver.ResolveAsync(@"a\a\b", bases)).FullPath);
 
         Directory.Delete(alpha);

@@ -11,7 +11,8 @@ public class LogEntryTests
         Assert.Equal((LogLevel.Error, "Connection"), (connection.Level, connection.Category));
         Assert.Equal("Test", LogEntry.Classify("Enter the pairing code").Category);
         Assert.Equal("Connection", LogEntry.Classify("Hub disconnected").Category);
-        Assert.Equal((LogLevel.Success, "Files"), (LogEntry.Classify("Opening: C:\\x").Level, LogEntry.Classify("Opening: C:\\x").Category));
+        var opening = LogEntry.Classify("Opening: C:\\x");
+        Assert.Equal((LogLevel.Success, "Files"), (opening.Level, opening.Category));
         var plain = LogEntry.Classify("Hello");
         Assert.Equal((LogLevel.Info, "General"), (plain.Level, plain.Category));
         Assert.Equal("", LogEntry.Classify(null!).Message);
