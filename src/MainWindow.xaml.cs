@@ -89,10 +89,11 @@ public partial class MainWindow : Window
     /// <summary>This device's id for the licensing API: a GUID made on first use, kept beside license.json.</summary>
     private static string InstallId()
     {
-        var file = Path.Combine(Path.GetDirectoryName(LicenseClient.LicenseFile)!, "install-id");
+        var folder = Path.GetDirectoryName(LicenseClient.LicenseFile)!;
+        var file = Path.Combine(folder, "install-id");
         if (File.Exists(file)) return File.ReadAllText(file).Trim();
         var id = Guid.NewGuid().ToString();
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        Directory.CreateDirectory(folder);
         File.WriteAllText(file, id);
         return id;
     }
