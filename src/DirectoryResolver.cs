@@ -27,8 +27,9 @@ internal static class DirectoryResolver
         {
             if (string.IsNullOrWhiteSpace(path)) return;
             // Trailing separators are trimmed so that duplicate detection and the containment
-            // prefix checks compare root forms consistently.
-            try { path = Path.GetFullPath(path.Trim()).TrimEnd('\\', '/'); }
+            // prefix checks compare root forms consistently. A drive root keeps its separator,
+            // since "C:" alone means the current folder on that drive.
+            try { path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim())); }
             catch { return; }
             if (path.Length == 0 || bases.Contains(path, StringComparer.OrdinalIgnoreCase)) return;
             bases.Add(path);
@@ -127,9 +128,9 @@ internal static class DirectoryResolver
         var full = TryFullPath(path);
         if (full is null) return false;
         // The trailing separator stops "C:\Data" from matching "C:\Database". Roots were already
-        // trimmed of trailing slashes, so an exact match covers the root itself.
+        // trimmed of trailing slashes, except a drive root's, so an exact match covers the root itself.
         return allowedBases.Select(TryFullPath).Where(p => p is not null).Any(root => string.Equals(full, root, StringComparison.OrdinalIgnoreCase)
-            || full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase));
+            || full.StartsWith(root!.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
     }
 
     private static IEnumerable<string> BuildRelativeCandidates(string normalized, string baseDir)
@@ -222,7 +223,7 @@ internal static class DirectoryResolver
 
     private static string? TryFullPath(string path)
     {
-        try { return Path.GetFullPath(path).TrimEnd('\\', '/'); }
+        try { return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)); }
         catch { return null; }
     }
 
