@@ -36,7 +36,8 @@ public sealed class LogEntry
             (t.Contains("error") || t.Contains("could not") || t.Contains("couldn't") || t.Contains("failed") || t.Contains("cannot")) ? LogLevel.Error
             : (t.Contains("blocked") || t.Contains("refused") || t.Contains("unlicensed") || t.Contains("not found")
                || t.Contains("no cloud") || t.Contains("no server") || t.Contains("cancelled") || t.Contains("unrecognized")
-               || t.Contains("lost") || t.Contains("not paired") || t.Contains("did not connect")) ? LogLevel.Warning
+               || t.Contains("lost") || t.Contains("not paired") || t.Contains("did not connect")
+               || t.Contains("disconnected") || t.Contains("not connected")) ? LogLevel.Warning
             : (t.Contains("connected.") || t.Contains("licensed:") || t.Contains("paired") || t.Contains("opening:")
                || t.Contains("saved root") || t.Contains("files root set") || t.Contains("downloaded")) ? LogLevel.Success
             : LogLevel.Info;
