@@ -58,7 +58,7 @@ internal static class ExplorerLauncher
             {
                 // Quotes are stripped and the path is wrapped in one pair, so a path with spaces
                 // stays one argument and cannot close its own quoting early.
-                Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path.Replace("\"", string.Empty) + "\"") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path.Replace("\"", string.Empty) + "\"") { UseShellExecute = true })?.Dispose();
                 launchedNew = true;
                 OpenTiming.Mark(request, "explorer-launch-requested", null, null);
             }
