@@ -36,7 +36,7 @@ internal static class CloudProviders
                 // The 4-second timeout covers the whole request. A timeout surfaces as an
                 // exception and lands in the catch below like any other failure.
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };
-                var json = await http.GetStringAsync(url!.Trim());
+                var json = await http.GetStringAsync(url.Trim());
                 var manifest = Parse(json);
                 // This also rejects a manifest whose Providers is null, because a property pattern
                 // never matches through a null. An empty list is not cached and falls through to

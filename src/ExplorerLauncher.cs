@@ -139,15 +139,15 @@ internal static class ExplorerLauncher
                         try
                         {
                             string? url = (string?)win.LocationURL;
-                            if (!string.IsNullOrEmpty(url) && url!.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                            if (!string.IsNullOrEmpty(url) && url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                             {
-                                docPath = new Uri(url!).LocalPath;
+                                docPath = new Uri(url).LocalPath;
                             }
                         }
                         catch { }
                     }
 
-                    if (!string.IsNullOrEmpty(docPath) && NormalizePath(docPath!) == target)
+                    if (!string.IsNullOrEmpty(docPath) && NormalizePath(docPath) == target)
                     {
                         // HWND comes back from COM as a number and goes through long so it
                         // converts to nint on any bitness.
